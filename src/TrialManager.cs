@@ -156,6 +156,11 @@ public static class TrialManager
                 return; // Prevent overwrite
             }
         }
+
+        using (var key = Registry.CurrentUser.CreateSubKey(RegistryPath))
+        {
+            key.SetValue(keyName, Encrypt(plainText));
+        }
     }
 
     public static bool IsLicensed()

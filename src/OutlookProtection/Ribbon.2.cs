@@ -16,7 +16,7 @@ namespace OutlookProtection
     /// method names must match those in Ribbon.xml.
     /// </summary>
     [System.Runtime.InteropServices.ComVisible(true)]
-    public class Ribbon : IRibbonExtensibility
+    public partial class Ribbon : IRibbonExtensibility
     {
         private IRibbonUI ribbonUI;
         private bool isScriptEnabled = true;
@@ -43,16 +43,6 @@ namespace OutlookProtection
             // Does nothing until Ribbon_Load has supplied ribbonUI.
             ribbonUI?.Invalidate();
         }
-
-        #region IRibbonExtensibility Members
-
-        public string GetCustomUI(string RibbonID)
-        {
-            // The name must match the embedded resource. Otherwise null is returned.
-            return GetResourceText("OutlookProtection.Ribbon.xml");
-        }
-
-        #endregion
 
         #region Ribbon Callbacks
         /// <summary>
@@ -139,6 +129,10 @@ namespace OutlookProtection
                 return key?.GetValue(keyName)?.ToString();
             }
         }
+
+        private static string GetRegistryValue(string keyName) => GetRegistryValue(keyName, RegistryPath);
+
+        private static void SetRegistryValue(string keyName, string value) => SaveRegistryValue(keyName, value, RegistryPath);
 
 
         /// <summary>

@@ -31,24 +31,19 @@ using System.Web;
 using PuppeteerSharp;
 using Microsoft.Office.Interop.Outlook;
 using OutlookProtection.DatabaseManagement;
+using Entry = OutlookProtection.DatabaseManagement.Entry;
 
 namespace OutlookProtection
 {
-    [ComVisible(true)]
     public partial class Ribbon : Office.IRibbonExtensibility
     {
         private string[] configFiles = new string[] { "ip.txt", "domain.txt", "server.txt", "folder.txt" };
         private Office.IRibbonUI ribbon;
         private Outlook.Application outlookApp;
-        public static Ribbon Instance { get; private set; }
 
 
         private bool showGPT;
         private bool showDatabase;
-
-        public Ribbon()
-        {
-        }
 
         private LicenseClient client = new LicenseClient();
 
@@ -111,7 +106,7 @@ namespace OutlookProtection
                     }
                 }
             }
-            ribbon.Invalidate();
+            ribbonUI.Invalidate();
 
         }
 
@@ -128,7 +123,7 @@ namespace OutlookProtection
                     await MainMethod();
                 }
             }
-            ribbon.Invalidate();
+            ribbonUI.Invalidate();
         }
 
         public Outlook.Application Application

@@ -1,5 +1,4 @@
 using System;
-using Word = Microsoft.Office.Interop.Word;
 using Office = Microsoft.Office.Core;
 using Outlook = Microsoft.Office.Interop.Outlook;
 using Microsoft.Win32;
@@ -32,7 +31,7 @@ using System.Web;
 using System.Security.Cryptography;
 using PuppeteerSharp;
 using System.Threading.Tasks;
-using Logger = OutlookProtection.DatabaseManagement.Logger;
+using Point = System.Drawing.Point;
 using Microsoft.Office.Core;
 using System.Xml.Linq;
 
@@ -638,13 +637,13 @@ namespace OutlookProtection
 
         private bool CheckPdfForScripts(PdfDictionary catalog)
         {
-            PdfDictionary names = catalog.GetAsDict(PdfName.NAMES);
-            if (names != null && names.GetAsDict(PdfName.JAVASCRIPT) != null) return true;
+            PdfDictionary names = catalog.GetAsDict(PdfName.Names);
+            if (names != null && names.GetAsDict(PdfName.Javascript) != null) return true;
 
-            PdfDictionary openAction = catalog.GetAsDict(PdfName.OPENACTION);
-            if (openAction != null && openAction.Get(PdfName.JS) != null) return true;
+            PdfDictionary openAction = catalog.GetAsDict(PdfName.Openaction);
+            if (openAction != null && openAction.Get(PdfName.Js) != null) return true;
 
-            if (catalog.Get(PdfName.AA) != null) return true;
+            if (catalog.Get(PdfName.Aa) != null) return true;
 
             return false;
         }
@@ -2382,7 +2381,7 @@ System.Uri uri;
                             {
                                 Headless = true,
                                 ExecutablePath = chromeExePath,
-                                IgnoreHTTPSErrors = false,
+                                AcceptInsecureCerts = false,
                                 Args = new[]
                                 {
                                 "--disable-extensions",

@@ -32,6 +32,13 @@ namespace OutlookProtection.Properties {
             }
         }
         
+        internal static global::System.Drawing.Bitmap BralevoLogo {
+            get {
+                object obj = ResourceManager.GetObject("BralevoLogo", resourceCulture);
+                return ((global::System.Drawing.Bitmap)(obj));
+            }
+        }
+        
         internal static string String1 {
             get {
                 return ResourceManager.GetString("String1", resourceCulture);
