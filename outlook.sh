@@ -1,0 +1,12 @@
+#!/usr/bin/env bash
+# Starts the Outlook stand-in (stubs/Outlook) with the add-in: bash outlook.sh <folder of .eml files> [address]
+# HOME is the project's own .home folder, so the trial, licence and ribbon settings stay between starts.
+set -e
+root=$(cd "$(dirname "$0")" && pwd)
+export HOME="${OUTLOOK_HOME:-$root/.home}"
+# Preview looks for its browser here: a wrapper that runs the machine's Chromium.
+chrome="$HOME/.local/share/OutlookProtection/chromium/chrome-win64/chrome.exe"
+mkdir -p "$(dirname "$chrome")"
+printf '#!/bin/sh\nexec /usr/bin/chromium --no-sandbox "$@"\n' > "$chrome"
+chmod +x "$chrome"
+exec mono "$root/stubs/Outlook/bin/Debug/net48/Outlook.exe" "$@"
