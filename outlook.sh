@@ -4,9 +4,5 @@
 set -e
 root=$(cd "$(dirname "$0")" && pwd)
 export HOME="${OUTLOOK_HOME:-$root/.home}"
-# Preview looks for its browser here: a wrapper that runs the machine's Chromium.
-chrome="$HOME/.local/share/OutlookProtection/chromium/chrome-win64/chrome.exe"
-mkdir -p "$(dirname "$chrome")"
-printf '#!/bin/sh\nexec /usr/bin/chromium --no-sandbox "$@"\n' > "$chrome"
-chmod +x "$chrome"
+. "$root/stubs/Outlook/chromium-wrapper.sh"
 exec mono "$root/stubs/Outlook/bin/Debug/net48/Outlook.exe" "$@"

@@ -79,7 +79,7 @@ namespace OutlookStandIn
         }
 
         /// <summary>A click on a ribbon control: a check box or toggle button passes its new state.</summary>
-        public void Click(string id, bool? pressed = null)
+        public void ClickControl(string id, bool? pressed = null)
         {
             var element = controls[id];
             var control = new RibbonControl((string)element.Attribute("id"), (string)element.Attribute("tag"));
@@ -89,7 +89,7 @@ namespace OutlookStandIn
 
         public bool IsPressed(string id) => pressedControls[id].Checked;
 
-        private void AddMail(Outlook.MailItem mail)
+        public void AddMail(Outlook.MailItem mail)
         {
             var item = new ListViewItem(new[] { mail.SenderEmailAddress, mail.Subject }) { Tag = mail };
             mail.Saved += (s, e) => { if (mailList.SelectedItems.Count > 0 && mailList.SelectedItems[0].Tag == mail) ShowMail(mail); };
@@ -105,13 +105,13 @@ namespace OutlookStandIn
             if (element.Name.LocalName == "button")
             {
                 var button = new Button { Text = label, AutoSize = true };
-                button.Click += (s, e) => Click(id);
+                button.Click += (s, e) => ClickControl(id);
                 ribbonTab.Controls.Add(button);
                 return;
             }
             var box = new CheckBox { Text = label, AutoSize = true };
             if (element.Name.LocalName == "toggleButton") box.Appearance = Appearance.Button;
-            box.Click += (s, e) => Click(id, box.Checked);
+            box.Click += (s, e) => ClickControl(id, box.Checked);
             pressedControls[id] = box;
             ribbonTab.Controls.Add(box);
         }
