@@ -284,7 +284,7 @@ namespace OutlookProtection
                             continue;
 
                         // Save to Temp for forensic scan
-                        string tempFilePath = Path.Combine(Path.GetTempPath(), "BralevoScan_" + Guid.NewGuid().ToString().Substring(0, 8) + ".tmp");
+                        string tempFilePath = Path.Combine(Path.GetTempPath(), "BralevoScan_" + Guid.NewGuid().ToString().Substring(0, 8) + ext);
 
                         try
                         {
@@ -1327,7 +1327,7 @@ System.Uri uri;
                 DateTime currentTime = DateTime.Now;
                 if (selectedEmail.EntryID == lastProcessedEmailId)
                 {
-                    if ((currentTime - lastEventTime).TotalMilliseconds < 2000)
+                    if ((currentTime - lastProcessedTime).TotalMilliseconds < 2000)
                     {
                         return; // Skip the same email processing if within 2 seconds
                     }
