@@ -24,6 +24,7 @@ namespace OutlookStandIn
         private readonly Dictionary<string, CheckBox> pressedControls = new Dictionary<string, CheckBox>();
         private readonly Dictionary<string, XElement> controls = new Dictionary<string, XElement>();
         private XElement tab;
+        private Outlook.MailItem shownMail;
 
         public OutlookWindow(IEnumerable<Outlook.MailItem> mails, string currentUserAddress)
         {
@@ -92,7 +93,7 @@ namespace OutlookStandIn
         public void AddMail(Outlook.MailItem mail)
         {
             var item = new ListViewItem(new[] { mail.SenderEmailAddress, mail.Subject }) { Tag = mail };
-            mail.Saved += (s, e) => { if (mailList.SelectedItems.Count > 0 && mailList.SelectedItems[0].Tag == mail) ShowMail(mail); };
+            mail.Saved += (s, e) => { if (shownMail == mail) ShowMail(mail); };
             mail.Deleted += (s, e) => { mailList.Items.Remove(item); readingPane.Clear(); };
             mailList.Items.Add(item);
         }
@@ -142,7 +143,11 @@ namespace OutlookStandIn
             }
         }
 
-        private void ShowMail(Outlook.MailItem mail) => readingPane.Text = Describe(mail);
+        private void ShowMail(Outlook.MailItem mail)
+        {
+            shownMail = mail;
+            readingPane.Text = Describe(mail);
+        }
 
         private static string Describe(Outlook.MailItem mail) =>
             $"Subject: {mail.Subject}\r\nFrom: {mail.SenderEmailAddress}\r\n\r\n{(string.IsNullOrEmpty(mail.HTMLBody) ? mail.Body : mail.HTMLBody)}";

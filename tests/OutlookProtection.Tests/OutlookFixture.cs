@@ -63,6 +63,24 @@ namespace OutlookProtection.Tests
             return mail;
         }
 
+        /// <summary>A mail of the README's example folder, read as the stand-in reads it.</summary>
+        public Outlook.MailItem Sample(string fileName)
+        {
+            var mail = MailFolder.ReadMail(Path.Combine(Root, "samples", fileName));
+            Run(() => Window.AddMail(mail));
+            return mail;
+        }
+
+        public static string Root
+        {
+            get
+            {
+                var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+                while (!File.Exists(Path.Combine(dir.FullName, "OutlookProtection.sln"))) dir = dir.Parent;
+                return dir.FullName;
+            }
+        }
+
         /// <summary>Selects the mail as a user does and waits until the add-in's delayed windows have come.</summary>
         public List<string> Select(Outlook.MailItem mail, Func<Form, string> answer = null)
         {
