@@ -100,6 +100,9 @@ namespace OutlookProtection.Tests
             catch (TargetInvocationException ex) { throw ex.InnerException; }
         }
 
+        public static object Field(object target, string name) =>
+            target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
+
         public void Dispose()
         {
             Window.Invoke(new Action(() => Window.Close()));
@@ -114,13 +117,13 @@ namespace OutlookProtection.Tests
     public static class Dialogs
     {
         /// <summary>
-        /// Runs the step; each modal dialog met is recorded as "title: text" and answered: answer returns the
-        /// button to press (an input box gets "text|button"), or null to close it.
+        /// Runs the step; each modal dialog it opens is recorded as "title: text" and answered: answer returns the
+        /// button to press (an input box gets "text|button"), null to close it, or "" when it acted itself.
         /// </summary>
         public static List<string> Answer(Action step, Func<Form, string> answer)
         {
             var seen = new List<string>();
-            var handled = new HashSet<Form>();
+            var handled = new HashSet<Form>(Application.OpenForms.Cast<Form>());
             using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
             {
                 timer.Tick += (s, e) =>
@@ -130,10 +133,11 @@ namespace OutlookProtection.Tests
                         handled.Add(form);
                         seen.Add(form.Text + ": " + string.Join(" ", Texts(form)));
                         string reply = answer(form);
-                        if (reply == null) { form.Close(); continue; }
+                        if (reply == null) form.Close();
+                        if (string.IsNullOrEmpty(reply)) continue;
                         var parts = reply.Split('|');
                         if (parts.Length == 2) Controls(form).OfType<TextBox>().First().Text = parts[0];
-                        Controls(form).OfType<Button>().First(b => b.Text.Replace("&", "") == parts.Last()).PerformClick();
+                        Press(form, parts.Last());
                     }
                 };
                 timer.Start();
@@ -155,6 +159,9 @@ namespace OutlookProtection.Tests
             while (!condition()) { if (DateTime.Now > end) return false; Application.DoEvents(); Thread.Sleep(20); }
             return true;
         }
+
+        public static void Press(Form form, string button) =>
+            Controls(form).OfType<Button>().First(b => b.Text.Replace("&", "") == button).PerformClick();
 
         public static IEnumerable<Control> Controls(Control root) =>
             root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Controls(c)));
