@@ -168,19 +168,30 @@ namespace OutlookProtection.Tests
             {
                 while (true)
                 {
-                    using (var client = listener.AcceptTcpClient())
-                    using (var stream = client.GetStream())
-                    {
-                        var reader = new StreamReader(stream);
-                        var request = reader.ReadLine().Split(' ');
-                        while (!string.IsNullOrEmpty(reader.ReadLine())) { }
-                        string head = request[1] == "/redirect"
-                            ? $"HTTP/1.1 302 Found\r\nLocation: {Url.Replace("127.0.0.1", "localhost")}page\r\n"
-                            : "HTTP/1.1 200 OK\r\nContent-Type: text/html\r\n";
-                        var response = Encoding.ASCII.GetBytes(head + $"Content-Length: {Page.Length}\r\nConnection: close\r\n\r\n"
-                            + (request[0] == "HEAD" ? "" : Page));
-                        stream.Write(response, 0, response.Length);
-                    }
+                    var client = listener.AcceptTcpClient();
+                    new Thread(() => Respond(client)) { IsBackground = true }.Start();
+                }
+            }
+            catch (Exception) { }
+        }
+
+        /// <summary>Each connection on its own thread: the browser may hold one open without asking anything.</summary>
+        private void Respond(TcpClient client)
+        {
+            try
+            {
+                using (client)
+                using (var stream = client.GetStream())
+                {
+                    var reader = new StreamReader(stream);
+                    var request = reader.ReadLine().Split(' ');
+                    while (!string.IsNullOrEmpty(reader.ReadLine())) { }
+                    string head = request[1] == "/redirect"
+                        ? $"HTTP/1.1 302 Found\r\nLocation: {Url.Replace("127.0.0.1", "localhost")}page\r\n"
+                        : "HTTP/1.1 200 OK\r\nContent-Type: text/html\r\n";
+                    var response = Encoding.ASCII.GetBytes(head + $"Content-Length: {Page.Length}\r\nConnection: close\r\n\r\n"
+                        + (request[0] == "HEAD" ? "" : Page));
+                    stream.Write(response, 0, response.Length);
                 }
             }
             catch (Exception) { }

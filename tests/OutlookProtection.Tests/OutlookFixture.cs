@@ -100,6 +100,8 @@ namespace OutlookProtection.Tests
             catch (TargetInvocationException ex) { throw ex.InnerException; }
         }
 
+        public static object Property(object target, string name) => target.GetType().GetProperty(name).GetValue(target);
+
         public static object Field(object target, string name) =>
             target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
 

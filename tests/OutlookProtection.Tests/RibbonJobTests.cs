@@ -21,7 +21,7 @@ namespace OutlookProtection.Tests
             outlook.Run(() => Dialogs.Answer(() => outlook.Window.ClickControl(id, pressed), answer ?? (f => null)));
 
         /// <summary>Dates the trial's install marker, as if the add-in had been installed then.</summary>
-        private static void DateTrial(DateTime installed)
+        internal static void DateTrial(DateTime installed)
         {
             using (var key = Registry.CurrentUser.CreateSubKey(@"Software\ALVOVIO\OutlookProtection")) key.DeleteValue("InstallDate", false);
             string marker = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ALVOVIO", "op.marker");
