@@ -115,7 +115,6 @@ namespace Microsoft.Office.Interop.Outlook
     public class Attachments : IEnumerable
     {
         private readonly List<Attachment> items = new List<Attachment>();
-        public int Count => items.Count;
 
         public void Add(string fileName, byte[] content) => items.Add(new ItemAttachment(fileName, content));
         public IEnumerator GetEnumerator() => items.GetEnumerator();
