@@ -178,6 +178,8 @@ namespace OutlookProtection
 
         private bool ShouldScanAttachment(string ext, long size, bool scanLarge, bool scanOffice, bool scanVideo, bool scanOther)
         {
+            if (size > 2 * 1024 * 1024 && !scanLarge) return false;
+
             // Group 1: Office Documents
             string[] onlyOfficeExts = { ".doc", ".docx", ".docm", ".xls", ".xlsx", ".xlsm", ".xlsb", ".ppt", ".pptx", ".pptm", ".vsd", ".vsdx", ".mpp" };
             if (onlyOfficeExts.Contains(ext)) return scanOffice;
@@ -266,7 +268,7 @@ namespace OutlookProtection
                     {
                         string htmlResult = this.AnalyzeHtmlContent(mailItem.HTMLBody);
                         if (htmlResult == "CRITICAL_HTML") highestThreat = "CRITICAL";
-                        else if (htmlResult == "SUSPICIOUS_BODY" && highestThreat != "CRITICAL") highestThreat = "SUSPICIOUS_HTML";
+                        else if (htmlResult == "SUSPICIOUS_HTML" && highestThreat != "CRITICAL") highestThreat = "SUSPICIOUS_BODY";
                     }
                 }
                 catch { }

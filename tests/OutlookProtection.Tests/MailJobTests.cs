@@ -71,6 +71,8 @@ namespace OutlookProtection.Tests
         {
             Assert.Contains(outlook.Select(outlook.Sample("pdf-script.eml")), d => d.StartsWith("BralevoProtections: CRITICAL SECURITY ALERT"));
             Assert.Empty(outlook.Select(outlook.Sample("clean.eml")));
+            Assert.Contains(outlook.Select(outlook.Mail("Account", "<form action=\"https://form.example/\"><input name=\"p\"></form>")),
+                d => d.StartsWith("BralevoProtections: ") && d.Contains("This email contains suspicious link patterns"));
         }
 
         [Fact]
