@@ -83,6 +83,9 @@ namespace OutlookProtection
                     isDisableChecked = !isScriptEnabled;
                 }
 
+                var scanLargeState = GetRegistryValue("IsScanLargeAttachmentsEnabled", RegistryPath);
+                if (!string.IsNullOrEmpty(scanLargeState)) isScanLargeAttachmentsEnabled = scanLargeState == "1";
+
                 // Load special settings from registry
                 excludedDomains = new List<string>((
                     GetRegistryValue("ExcludedDomains", RegistryPath)?.Split(',')

@@ -1,10 +1,12 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using OutlookProtection.DatabaseManagement;
 using Xunit;
+using Outlook = Microsoft.Office.Interop.Outlook;
 
 namespace OutlookProtection.Tests
 {
@@ -72,9 +74,27 @@ namespace OutlookProtection.Tests
         {
             Click("chkScanLargeAttachments", false);
             Assert.Equal("0", Setting("IsScanLargeAttachmentsEnabled"));
-            Assert.False(Ribbon.Instance.IsScanLargeAttachmentsEnabled());
+            Assert.False(outlook.Run(() => { var ribbon = new Ribbon(); OutlookFixture.Call(ribbon, "Ribbon_Load", (object)null); return ribbon.IsScanLargeAttachmentsEnabled(); }));
+            outlook.Run(() => OutlookFixture.Call(outlook.Ribbon, "Ribbon_Load", OutlookFixture.Field(outlook.Ribbon, "ribbonUI")));
+            Assert.Empty(outlook.Select(LargeArchiveMail()));
             Click("chkScanLargeAttachments", true);
             Assert.Equal("1", Setting("IsScanLargeAttachmentsEnabled"));
+            Assert.Contains(outlook.Select(LargeArchiveMail()), d => d.StartsWith("BralevoProtections: CRITICAL SECURITY ALERT"));
+        }
+
+        private Outlook.MailItem LargeArchiveMail()
+        {
+            var buffer = new MemoryStream();
+            using (var zip = new ZipArchive(buffer, ZipArchiveMode.Create))
+            using (var entry = zip.CreateEntry("setup.exe").Open())
+            {
+                var content = new byte[3 * 1024 * 1024];
+                new Random(1).NextBytes(content);
+                entry.Write(content, 0, content.Length);
+            }
+            var mail = outlook.Mail("Installer");
+            mail.Attachments.Add("setup.zip", buffer.ToArray());
+            return mail;
         }
 
         [Fact]
