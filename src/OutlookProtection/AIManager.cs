@@ -12,7 +12,7 @@ namespace OutlookProtection
     public static class AIManager
     {
         // Simple memo cache, this avoids repeat network calls during the same session
-        private static readonly ConcurrentDictionary<string, AiResult> _cache = new ConcurrentDictionary<string, AiResult>(StringComparer.OrdinalIgnoreCase);
+        private static readonly ConcurrentDictionary<string, AiResult> _cache = new ConcurrentDictionary<string, AiResult>(StringComparer.Ordinal);
 
         // A list of known safe domains to prevent false positives
         private static readonly string[] KnownSafeDomains = new[]
@@ -61,11 +61,11 @@ namespace OutlookProtection
             return await CheckUrlWithAIAsync(url, visibleText, senderDomain);
         }
 
-        // Normalizes a URL to a consistent cache key by ensuring it has a protocol and trimming whitespace and converting to lowercase
+        // Normalizes a URL to a consistent cache key by ensuring it has a protocol and trimming whitespace; paths and queries keep their case
         private static string NormalizeForKey(string url)
         {
             if (string.IsNullOrWhiteSpace(url)) return url;
-            return AddProtocolIfMissing(url).Trim().ToLowerInvariant();
+            return AddProtocolIfMissing(url).Trim();
         }
 
         // Analyzes the URL; visible text & sender domain are optional heuristics
@@ -122,7 +122,7 @@ namespace OutlookProtection
                 }
 
                 // If VirusTotal not available or vt explicitly absent, escalate on unreachable.
-                bool vtAvailable = merged.Details.Contains("VirusTotal");
+                bool vtAvailable = vt != null && vt.RiskLabel != "Error";
                 if (!vtAvailable && !reachable)
                 {
                     // No VT and DNS/TCP unreachable -> suspicious
@@ -141,8 +141,8 @@ namespace OutlookProtection
                     merged.Details += " | Browser navigation failed (high risk)";
                 }
 
-                // Cache and return
-                _cache[normalizedKey] = merged;
+                // Cache only what VirusTotal answered for, so a failed lookup is asked again next time, and return
+                if (vtAvailable) _cache[normalizedKey] = merged;
                 return merged;
             }
             catch (Exception ex)
@@ -390,7 +390,7 @@ namespace OutlookProtection
                     try
                     {
                         var sender = senderDomain.ToLowerInvariant();
-                        if (!(host.EndsWith(sender) || sender.EndsWith(host)))
+                        if (!(host == sender || host.EndsWith("." + sender) || sender.EndsWith("." + host)))
                             result.RiskScore += 10;
                     }
                     catch { }

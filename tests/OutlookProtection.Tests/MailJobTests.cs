@@ -114,6 +114,9 @@ namespace OutlookProtection.Tests
             Assert.Contains("► Risk: PHISHING", result);
             Assert.Contains("► Score: 95/100", result);
             Assert.Contains("Note: VirusTotal unavailable", result);
+
+            using (var server = new PageServer())
+                Assert.Equal("SAFE", System.Threading.Tasks.Task.Run(() => AIManager.AnalyzeUrlAsync(server.Url + "Offer")).Result.RiskLabel);
         }
 
         [Fact]
@@ -149,7 +152,7 @@ namespace OutlookProtection.Tests
         }
     }
 
-    /// <summary>Pages on 127.0.0.1 for Preview: /page, and /redirect which moves to another host name.</summary>
+    /// <summary>Pages on 127.0.0.1 for Preview: /page, /Offer (paths keep their case), and /redirect which moves to another host name.</summary>
     public sealed class PageServer : IDisposable
     {
         private const string Page = "<html><body><h1>Hello from the test page</h1></body></html>";
@@ -190,7 +193,7 @@ namespace OutlookProtection.Tests
                     while (!string.IsNullOrEmpty(reader.ReadLine())) { }
                     string head = request[1] == "/redirect"
                         ? $"HTTP/1.1 302 Found\r\nLocation: {Url.Replace("127.0.0.1", "localhost")}page\r\n"
-                        : "HTTP/1.1 200 OK\r\nContent-Type: text/html\r\n";
+                        : request[1] == "/page" || request[1] == "/Offer" ? "HTTP/1.1 200 OK\r\nContent-Type: text/html\r\n" : "HTTP/1.1 404 Not Found\r\n";
                     var response = Encoding.ASCII.GetBytes(head + $"Content-Length: {Page.Length}\r\nConnection: close\r\n\r\n"
                         + (request[0] == "HEAD" ? "" : Page));
                     stream.Write(response, 0, response.Length);
