@@ -55,8 +55,8 @@ namespace OutlookProtection
             // Continue with the existing logic
             this.showGPT = GetRegistryValue("GPT") != "Hide";  // Existing value from registry
 
-            // GPT visibility overrides to show UI if authorized user
-            this.showDatabase = isAuthorizedUser ? true : GetRegistryValue("GPT") != "Hide";  // Show based on authorization and saved value
+            // Database visibility overrides to show UI if authorized user
+            this.showDatabase = isAuthorizedUser ? true : GetRegistryValue("DATABASE") != "Hide";  // Show based on authorization and saved value
 
             // Your existing ribbon UI code
             if (showGPT && showDatabase)

@@ -167,6 +167,9 @@ namespace OutlookProtection.Tests
             Assert.Equal("Hide", Setting("DATABASE"));
             Assert.False(File.Exists(ips) || File.Exists(folders));
             Assert.Empty(Entry.Folders);
+            Assert.DoesNotContain("oToggleDatabase", ((Ribbon)outlook.Ribbon).GetCustomUI("Microsoft.Outlook.Explorer"));
+            Click("btnToggleDatabase", true);
+            Assert.Contains("oToggleDatabase", ((Ribbon)outlook.Ribbon).GetCustomUI("Microsoft.Outlook.Explorer"));
         }
     }
 }
