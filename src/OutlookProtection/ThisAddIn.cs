@@ -1389,7 +1389,7 @@ System.Uri uri;
 
                     // Additional regex-based cleanup of <a> and URLs
                     emailBody = Regex.Replace(doc.DocumentNode.OuterHtml, "<a\\s+[^>]*>", "", RegexOptions.IgnoreCase);
-                    emailBody = Regex.Replace(emailBody, @"(https?://\S+|www\.\S+)", "[LINK DISABLED]", RegexOptions.IgnoreCase);
+                    emailBody = Regex.Replace(emailBody, @"(https?://[^\s""'<>]+|www\.[^\s""'<>]+)", "[LINK DISABLED]", RegexOptions.IgnoreCase);
                     emailBody = Regex.Replace(emailBody, @"\s+", " ").Trim();
 
                     doc.LoadHtml(emailBody);

@@ -122,11 +122,11 @@ namespace OutlookProtection.Tests
         [Fact]
         public void DisableTurnsLinksToTextAndSavesTheMail()
         {
-            var mail = outlook.Mail("Links", "<p>Visit <a href=\"https://promo.example/win\">https://promo.example/win</a></p>");
+            var mail = outlook.Mail("Links", "<p><img src=\"https://cdn.example/logo.png\" alt=\"logo\"> Visit <a href=\"https://promo.example/win\">https://promo.example/win</a></p>");
             outlook.Select(mail);
             outlook.Run(() => Dialogs.Answer(() => Press("Disable"), f => null));
             Assert.DoesNotContain("<a ", mail.HTMLBody);
-            Assert.Contains("[LINK DISABLED]", mail.HTMLBody);
+            Assert.Contains("<img src=\"[LINK DISABLED]\" alt=\"logo\"> Visit [LINK DISABLED]</p>", mail.HTMLBody);
             Assert.Contains("[LINK DISABLED]", outlook.Run(() => outlook.Window.ReadingPaneText));
         }
 
