@@ -452,7 +452,7 @@ namespace OutlookProtection
             if (fileName.Count(f => f == '.') > 1)
             {
                 string[] dangerousTypes = { ".exe", ".vbs", ".js", ".ps1", ".bat", ".scr", ".com", ".jar" };
-                if (dangerousTypes.Any(fileName.Contains)) return "CRITICAL";
+                if (fileName.Split('.').Skip(1).Any(part => dangerousTypes.Contains("." + part))) return "CRITICAL";
             }
 
             // --- THE SHIELD LOGIC: Scan if Binary OR specific Office extensions ---
@@ -1026,7 +1026,7 @@ System.Uri uri;
                     HtmlAgilityPack.HtmlDocument remainingDoc = new HtmlAgilityPack.HtmlDocument();
                     try
                     {
-                        remainingDoc.LoadHtml("<div>" + HttpUtility.HtmlEncode(remainingBody) + "</div>");
+                        remainingDoc.LoadHtml("<div>" + remainingBody + "</div>");
                         var remainingNodes = remainingDoc.DocumentNode.SelectNodes("//a[@href]");
                         if (remainingNodes != null)
                         {
