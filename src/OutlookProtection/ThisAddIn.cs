@@ -1724,9 +1724,10 @@ System.Uri uri;
                             // Run the analysis on a background thread
                             aiResult = await Task.Run(() => AIManager.AnalyzeUrlAsync(selectedUrlInfo.Url));
                         }
-                        catch
+                        catch (System.Exception ex)
                         {
-                            // Handle errors silently
+                            // A failed analysis is shown as an Error result
+                            aiResult = new AiResult { RiskScore = 0, RiskLabel = "Error", Details = ex.Message };
                         }
                         finally
                         {
@@ -2189,20 +2190,19 @@ System.Uri uri;
                     {
                         screenshotForm.Controls.Clear();
 
-                        using (var ms = new MemoryStream(screenshotData))
+                        // The stream stays open: the image reads from it for as long as it is shown
+                        var ms = new MemoryStream(screenshotData);
+                        Image image = Image.FromStream(ms);
+
+                        PictureBox pictureBox = new PictureBox
                         {
-                            Image image = Image.FromStream(ms);
+                            Image = image,
+                            SizeMode = PictureBoxSizeMode.AutoSize,
+                            Dock = DockStyle.Fill
+                        };
 
-                            PictureBox pictureBox = new PictureBox
-                            {
-                                Image = image,
-                                SizeMode = PictureBoxSizeMode.AutoSize,
-                                Dock = DockStyle.Fill
-                            };
-
-                            screenshotForm.Controls.Add(pictureBox);
-                            screenshotForm.AutoSize = true;
-                        }
+                        screenshotForm.Controls.Add(pictureBox);
+                        screenshotForm.AutoSize = true;
                     }
                 }));
             }
@@ -2275,7 +2275,7 @@ System.Uri uri;
                         response.StatusCode < System.Net.HttpStatusCode.BadRequest &&
                         response.Headers.Location != null)
                     {
-                        var redirectUri = new Uri(url).MakeRelativeUri(response.Headers.Location);
+                        var redirectUri = new Uri(new Uri(url), response.Headers.Location);
                         return response.Headers.Location.IsAbsoluteUri
                             ? response.Headers.Location.ToString()
                             : new Uri(new Uri(url), response.Headers.Location).ToString();
@@ -2401,33 +2401,41 @@ System.Uri uri;
                             throw; // No fallback
                         }
 
+                        IBrowser launched = browser;
                         lock (_browserLock)
                         {
+                            // Another preview may have launched one meanwhile: keep that one
+                            if (_browser != null && _browser.IsConnected) browser = _browser;
                             _browser = browser;
                         }
+                        if (browser != launched) { try { await launched.CloseAsync(); } catch { } }
                     }
 
                     // 4. Use the browser instance
                     //    We do NOT close it here. It stays open for the next call.
                     var page = await browser.NewPageAsync();
-
-                    await page.SetJavaScriptEnabledAsync(false);
-                    await page.SetBypassCSPAsync(true);
-                    await page.SetViewportAsync(new ViewPortOptions { Width = 1200, Height = 800 });
-
-                    await page.GoToAsync(url, new NavigationOptions
+                    try
                     {
-                        WaitUntil = new[] { WaitUntilNavigation.DOMContentLoaded },
-                        Timeout = 10000
-                    });
+                        await page.SetJavaScriptEnabledAsync(false);
+                        await page.SetBypassCSPAsync(true);
+                        await page.SetViewportAsync(new ViewPortOptions { Width = 1200, Height = 800 });
 
-                    await Task.Delay(500, cancellationToken);
+                        await page.GoToAsync(url, new NavigationOptions
+                        {
+                            WaitUntil = new[] { WaitUntilNavigation.DOMContentLoaded },
+                            Timeout = 10000
+                        });
 
-                    var screenshot = await page.ScreenshotDataAsync(new ScreenshotOptions { FullPage = false });
+                        await Task.Delay(500, cancellationToken);
 
-                    await page.CloseAsync(); // Only close the page (tab), not the browser.
+                        var screenshot = await page.ScreenshotDataAsync(new ScreenshotOptions { FullPage = false });
 
-                    return screenshot;
+                        return screenshot;
+                    }
+                    finally
+                    {
+                        await page.CloseAsync(); // Only close the page (tab), not the browser.
+                    }
                 }
                 catch (PuppeteerException ex) when (ex.Message.Contains("ERR_CERT"))
                 {
