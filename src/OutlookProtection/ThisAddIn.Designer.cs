@@ -1,140 +1,141 @@
 namespace OutlookProtection
 {
-    using System;
-    
-    
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.VisualStudio.Tools.Office.ProgrammingModel.dll", "17.0.0.0")]
-    internal sealed class Globals
+    [Microsoft.VisualStudio.Tools.Applications.Runtime.StartupObject(0)]
+    [System.Security.Permissions.PermissionSet(System.Security.Permissions.SecurityAction.Demand, Name = "FullTrust")]
+    public sealed partial class ThisAddIn : Microsoft.Office.Tools.Outlook.OutlookAddInBase
     {
-        private static Microsoft.Office.Tools.Outlook.Factory _factory;
-        private static ThisRibbonCollection _ThisRibbonCollection;
-        private static ThisFormRegionCollection _ThisFormRegionCollection;
-        
-        private Globals()
+        internal Microsoft.Office.Interop.Outlook.Application Application;
+        internal Microsoft.Office.Tools.CustomTaskPaneCollection CustomTaskPanes;
+        internal static ThisAddIn _ThisAddIn;
+
+        [System.Diagnostics.DebuggerNonUserCode]
+        [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
+        public ThisAddIn(Microsoft.Office.Tools.Outlook.Factory factory, System.IServiceProvider serviceProvider) :
+            base(factory, serviceProvider, "AddIn", "ThisAddIn")
         {
+            Globals.Factory = factory;
         }
-        
-        internal static ThisAddIn ThisAddIn
+
+        [System.Diagnostics.DebuggerNonUserCode]
+        [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
+        protected override void Initialize()
         {
-            get
-            {
-                return ThisAddIn._ThisAddIn;
-            }
-            set
-            {
-                if ((ThisAddIn._ThisAddIn == null))
-                {
-                    ThisAddIn._ThisAddIn = value;
-                }
-                else
-                {
-                    throw new System.NotSupportedException();
-                }
-            }
+            base.Initialize();
+            this.Application = this.GetHostItem<Microsoft.Office.Interop.Outlook.Application>(typeof(Microsoft.Office.Interop.Outlook.Application), "Application");
+            Globals.ThisAddIn = this;
+            System.Windows.Forms.Application.EnableVisualStyles();
+            this.InitializeCachedData();
+            this.InitializeControls();
+            this.InitializeComponents();
+            this.InitializeData();
         }
-        
-        internal static Microsoft.Office.Tools.Outlook.Factory Factory
+
+        [System.Diagnostics.DebuggerNonUserCode]
+        [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
+        protected override void FinishInitialization()
         {
-            get
-            {
-                return _factory;
-            }
-            set
-            {
-                if ((_factory == null))
-                {
-                    _factory = value;
-                }
-                else
-                {
-                    throw new System.NotSupportedException();
-                }
-            }
+            this.InternalStartup();
+            this.OnStartup();
         }
-        
-        internal static ThisRibbonCollection Ribbons
+
+        [System.Diagnostics.DebuggerNonUserCode]
+        [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
+        protected override void InitializeDataBindings()
         {
-            get
-            {
-                if ((_ThisRibbonCollection == null))
-                {
-                    _ThisRibbonCollection = new ThisRibbonCollection(_factory.GetRibbonFactory());
-                }
-                return _ThisRibbonCollection;
-            }
+            this.BeginInitialization();
+            this.BindToData();
+            this.EndInitialization();
         }
-        
-        internal static ThisFormRegionCollection FormRegions
+
+        [System.Diagnostics.DebuggerNonUserCode]
+        [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
+        private void InitializeCachedData()
         {
-            get
+            if (this.DataHost == null)
             {
-                if ((_ThisFormRegionCollection == null))
-                {
-                    _ThisFormRegionCollection = new ThisFormRegionCollection(Globals.ThisAddIn.GetFormRegions());
-                }
-                return _ThisFormRegionCollection;
+                return;
+            }
+            if (this.DataHost.IsCacheInitialized)
+            {
+                this.DataHost.FillCachedData(this);
             }
         }
-    }
-    
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.VisualStudio.Tools.Office.ProgrammingModel.dll", "17.0.0.0")]
-    internal sealed class ThisRibbonCollection : Microsoft.Office.Tools.Ribbon.RibbonCollectionBase
-    {
-        internal ThisRibbonCollection(Microsoft.Office.Tools.Ribbon.RibbonFactory factory) : 
-                base(factory)
+
+        [System.Diagnostics.DebuggerNonUserCode]
+        [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
+        private void InitializeData()
         {
         }
-        
-        internal ThisRibbonCollection this[Microsoft.Office.Interop.Outlook.Inspector inspector]
-        {
-            get
-            {
-                return this.GetRibbonContextCollection<ThisRibbonCollection>(inspector);
-            }
-        }
-        
-        internal ThisRibbonCollection this[Microsoft.Office.Interop.Outlook.Explorer explorer]
-        {
-            get
-            {
-                return this.GetRibbonContextCollection<ThisRibbonCollection>(explorer);
-            }
-        }
-    }
-    
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-    internal sealed class ThisFormRegionCollection : Microsoft.Office.Tools.Outlook.FormRegionCollectionBase
-    {
-        public ThisFormRegionCollection(System.Collections.Generic.IList<Microsoft.Office.Tools.Outlook.IFormRegion> list) : 
-                base(list)
+
+        [System.Diagnostics.DebuggerNonUserCode]
+        [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
+        private void BindToData()
         {
         }
-        
-        internal WindowFormRegionCollection this[Microsoft.Office.Interop.Outlook.Explorer explorer]
+
+        [System.Diagnostics.DebuggerNonUserCode]
+        [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Advanced)]
+        private void StartCaching(string MemberName)
         {
-            get
-            {
-                return ((WindowFormRegionCollection)(Globals.ThisAddIn.GetFormRegions(explorer, typeof(WindowFormRegionCollection))));
-            }
+            this.DataHost.StartCaching(this, MemberName);
         }
-        
-        internal WindowFormRegionCollection this[Microsoft.Office.Interop.Outlook.Inspector inspector]
+
+        [System.Diagnostics.DebuggerNonUserCode]
+        [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Advanced)]
+        private void StopCaching(string MemberName)
         {
-            get
-            {
-                return ((WindowFormRegionCollection)(Globals.ThisAddIn.GetFormRegions(inspector, typeof(WindowFormRegionCollection))));
-            }
+            this.DataHost.StopCaching(this, MemberName);
         }
-    }
-    
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-    internal sealed class WindowFormRegionCollection : Microsoft.Office.Tools.Outlook.FormRegionCollectionBase
-    {
-        public WindowFormRegionCollection(System.Collections.Generic.IList<Microsoft.Office.Tools.Outlook.IFormRegion> list) : 
-                base(list)
+
+        [System.Diagnostics.DebuggerNonUserCode]
+        [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Advanced)]
+        private bool IsCached(string MemberName)
         {
+            return this.DataHost.IsCached(this, MemberName);
+        }
+
+        [System.Diagnostics.DebuggerNonUserCode]
+        [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
+        private void BeginInitialization()
+        {
+            this.BeginInit();
+            this.CustomTaskPanes.BeginInit();
+        }
+
+        [System.Diagnostics.DebuggerNonUserCode]
+        [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
+        private void EndInitialization()
+        {
+            this.CustomTaskPanes.EndInit();
+            this.EndInit();
+        }
+
+        [System.Diagnostics.DebuggerNonUserCode]
+        [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
+        private void InitializeControls()
+        {
+            this.CustomTaskPanes = Globals.Factory.CreateCustomTaskPaneCollection(null, null, "CustomTaskPanes", "CustomTaskPanes", this);
+        }
+
+        [System.Diagnostics.DebuggerNonUserCode]
+        [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
+        private void InitializeComponents()
+        {
+        }
+
+        [System.Diagnostics.DebuggerNonUserCode]
+        [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Advanced)]
+        private bool NeedsFill(string MemberName)
+        {
+            return this.DataHost.NeedsFill(this, MemberName);
+        }
+
+        [System.Diagnostics.DebuggerNonUserCode]
+        [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
+        protected override void OnShutdown()
+        {
+            this.CustomTaskPanes.Dispose();
+            base.OnShutdown();
         }
     }
 }
