@@ -448,7 +448,7 @@ namespace OutlookProtection
             string extension = Path.GetExtension(fileName).ToLower();
 
             // 1. FILE NAMING OBFUSCATION (Double Extension Catch)
-            // Updated to ignore "safe" double extensions like .pdf.pdf or .doc.doc
+            // "Safe" double extensions like .pdf.pdf or .doc.doc pass
             if (fileName.Count(f => f == '.') > 1)
             {
                 string[] dangerousTypes = { ".exe", ".vbs", ".js", ".ps1", ".bat", ".scr", ".com", ".jar" };
@@ -966,10 +966,10 @@ namespace OutlookProtection
                 var doc = new HtmlAgilityPack.HtmlDocument();
                 doc.LoadHtml(htmlBody);
 
-                // --- REFINED EXCLUSION LOGIC ---
+                // --- EXCLUSION LOGIC ---
                 var hrefNodes = doc.DocumentNode.SelectNodes("//a[@href]");
-                var excludedDomets = Ribbon.Instance.GetExcludedDomains()?.ToList() ?? new List<string>();
-                var normalizedExclusions = excludedDomets
+                var excludedDomains = Ribbon.Instance.GetExcludedDomains()?.ToList() ?? new List<string>();
+                var normalizedExclusions = excludedDomains
                     .Select(d => NormalizeDomain(d))
                     .Where(d => !string.IsNullOrEmpty(d) && d.Contains('.')) // optional safety
                     .Distinct(StringComparer.OrdinalIgnoreCase)
@@ -1162,10 +1162,10 @@ System.Uri uri;
 
         private bool IsInvalidUrlPattern(string url)
         {
-            string invalidPatterns = url.ToLowerInvariant();
-            return invalidPatterns.Contains("msonospacing") ||
-                   invalidPatterns.Contains("msohyperlink") ||
-                   invalidPatterns.Contains("@");
+            string lowerUrl = url.ToLowerInvariant();
+            return lowerUrl.Contains("msonospacing") ||
+                   lowerUrl.Contains("msohyperlink") ||
+                   lowerUrl.Contains("@");
         }
 
         private bool IsValidUrl(string url)
@@ -1361,7 +1361,6 @@ System.Uri uri;
 
                 if (nodes != null && nodeCount > 0)
                 {
-                    int processedLinks = 0;
                     foreach (var node in nodes.ToList())
                     {
                         string href = node.GetAttributeValue("href", string.Empty);
@@ -1382,8 +1381,6 @@ System.Uri uri;
                             // Replace <a> tag with plain text
                             var parent = node.ParentNode;
                             parent?.ReplaceChild(doc.CreateTextNode(linkText), node);
-
-                            processedLinks++;
                         }
                     }
 
@@ -1393,8 +1390,6 @@ System.Uri uri;
                     emailBody = Regex.Replace(emailBody, @"\s+", " ").Trim();
 
                     doc.LoadHtml(emailBody);
-                    var nodest = doc.DocumentNode.SelectNodes("//a[@href]");
-                    int nodeCountt = nodest?.Count ?? 0;
 
                     emailBody = doc.DocumentNode.OuterHtml;
 
@@ -1656,15 +1651,15 @@ System.Uri uri;
                     previewButton.Enabled = urlListBox.SelectedItem is UrlInfo;
                 };
 
-                Button shareButton = new Button
+                Button aiCheckButton = new Button
                 {
                     Text = "AI Check",
                     Font = new Font("Arial", 10, FontStyle.Bold),
                     Size = new Size(145, 40)
                 };
 
-                // Share button click event
-                shareButton.Click += async (s, e) =>
+                // AI Check button click event
+                aiCheckButton.Click += async (s, e) =>
                 {
                     if (urlListBox.SelectedItem is UrlInfo selectedUrlInfo)
                     {
@@ -1683,8 +1678,6 @@ System.Uri uri;
                                 OutlookProtection.Properties.Settings.Default.VirusTotalApiKey = userInput.Trim();
                                 OutlookProtection.Properties.Settings.Default.Save();
                                 OutlookProtection.Properties.Settings.Default.Reload(); // Forces reload from disk
-
-                                var lastSavedCheck = userInput.Trim();
 
                                 MessageBox.Show("API key saved successfully!\nYou won't be prompted again unless you clear the settings.", "Success", MessageBoxButtons.OK, MessageBoxIcon.Information);
                             }
@@ -1943,7 +1936,7 @@ System.Uri uri;
                 };
                 // Adding buttons to panel
                 buttonsPanel.Controls.Add(previewButton);
-                buttonsPanel.Controls.Add(shareButton);
+                buttonsPanel.Controls.Add(aiCheckButton);
                 buttonsPanel.Controls.Add(disableButton);
                 buttonsPanel.Controls.Add(deleteButton);
 
@@ -2275,7 +2268,6 @@ System.Uri uri;
                         response.StatusCode < System.Net.HttpStatusCode.BadRequest &&
                         response.Headers.Location != null)
                     {
-                        var redirectUri = new Uri(new Uri(url), response.Headers.Location);
                         return response.Headers.Location.IsAbsoluteUri
                             ? response.Headers.Location.ToString()
                             : new Uri(new Uri(url), response.Headers.Location).ToString();
