@@ -341,9 +341,8 @@ namespace OutlookProtection
 
                 // Keyword checks
                 string[] keywords = { "login", "secure", "verify", "account", "update", "signin", "confirm", "password", "reset", "continue", "authenticate", "security" };
-                var low = normalized.ToLowerInvariant();
                 foreach (var k in keywords)
-                    if (low.Contains(k)) result.RiskScore += 12;
+                    if (normalized.Contains(k)) result.RiskScore += 12;
 
                 // Visible text heuristics
                 if (!string.IsNullOrWhiteSpace(visibleText))
@@ -354,9 +353,9 @@ namespace OutlookProtection
                 }
 
                 // Host checks
-                if (Uri.TryCreate(normalized, UriKind.Absolute, out var uriForSender))
+                if (Uri.TryCreate(normalized, UriKind.Absolute, out var uri))
                 {
-                    host = uriForSender.Host;
+                    host = uri.Host;
 
                     // Bail early if this is a known safe domain
                     if (IsKnownSafeDomain(host))
@@ -375,7 +374,7 @@ namespace OutlookProtection
                     if (host.Split('.').Length >= 6)
                         result.RiskScore += 12;
 
-                    if (!string.IsNullOrEmpty(uriForSender.AbsolutePath) && uriForSender.AbsolutePath.Length > 200)
+                    if (!string.IsNullOrEmpty(uri.AbsolutePath) && uri.AbsolutePath.Length > 200)
                         result.RiskScore += 10;
                 }
                 else

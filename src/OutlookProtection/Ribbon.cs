@@ -52,13 +52,11 @@ namespace OutlookProtection
             // Check if user is authorized
             bool isAuthorizedUser = client.IsAuthorizedUser();
 
-            // Continue with the existing logic
             this.showGPT = GetRegistryValue("GPT") != "Hide";  // Existing value from registry
 
             // Database visibility overrides to show UI if authorized user
             this.showDatabase = isAuthorizedUser ? true : GetRegistryValue("DATABASE") != "Hide";  // Show based on authorization and saved value
 
-            // Your existing ribbon UI code
             if (showGPT && showDatabase)
             {
                 return GetResourceText("OutlookProtection.Ribbon.xml");
@@ -82,7 +80,6 @@ namespace OutlookProtection
             {
                 return;
             }
-            var settingName = control.Tag.Replace("oToggleDatabase", ""); // Remove "oToggleDatabase" prefix
             if (pressed)
             {
                 SetRegistryValue("DATABASE", "Show");
@@ -132,7 +129,7 @@ namespace OutlookProtection
             set { this.outlookApp = value; }
         }
 
-        private bool IsBodyHtml(string html)
+        private bool IsSuspiciousHtml(string html)
         {
             try
             {
